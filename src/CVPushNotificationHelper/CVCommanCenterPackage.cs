@@ -187,7 +187,7 @@ namespace CVEdgeNotification
                 var buildFolder = new DirectoryInfo(buildfolder);
                 foreach (FileInfo file in buildFolder.GetFiles("*.*", SearchOption.AllDirectories))
                 {
-                    resultFile.Add(file.FullName.Replace(buildFolder.Parent.FullName + @"\", ""), file.FullName);
+                    resultFile.Add(file.FullName.Replace(buildFolder.Parent.FullName + Path.DirectorySeparatorChar, ""), file.FullName);
                 }
             }
 

@@ -31,7 +31,7 @@ namespace CVEdgeNotification
         public CVShareSubscriptionCache()
         {
             uint clientId = default(uint);
-            CVManaged.CVClientIdManaged.getClientId(out clientId);
+            CVManaged.CVClientIdManaged.getClientId(ref clientId);
             Initialize((int)clientId);
         }
 
@@ -184,7 +184,7 @@ namespace CVEdgeNotification
                                 }
                             }
 
-                            cache.dbAccess.AddSharingUserInformation(shareInfo, addToGlobal: true);
+                            cache.dbAccess.AddSharingUserInformation(shareInfo, toOverWriteExistingDoc: true);
                         }
                     }
                 }

@@ -41,7 +41,7 @@ namespace CVEdgeNotification
                 HttpResponseMessage response = httpClient.SendAsync(httpRequestMessage).Result;
                 if (response.IsSuccessStatusCode)
                 {
-                    Logger.GetLogger().DebugLvl("HttpPost", dmConsts.Level_5, "Successfully posted data [{0}]} to url [{1}]", data, url);
+                    Logger.GetLogger().DebugLvl("HttpPost", dmConsts.Level_5, "Successfully posted data [{0}] to url [{1}]", data, url);
                 }
                 else
                 {
@@ -57,6 +57,11 @@ namespace CVEdgeNotification
         public static int DateTimeToUnixTime(System.DateTime argTime)
         {
             return DM2WebLib.Utilities.DateTimeToUnixTime(argTime);
+        }
+
+        public static System.DateTime UnixTimeToDateTime(int unixTime)
+        {
+            return System.DateTime.UnixEpoch.AddSeconds(unixTime);
         }
     }
 

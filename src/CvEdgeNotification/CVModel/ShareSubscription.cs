@@ -1,7 +1,7 @@
 using MongoDB.Bson.Serialization.Attributes;
 using System.Collections.Generic;
-using static ApiMsg;
-using static AppMsg;
+using ApiMsg;
+using AppMsg;
 
 namespace CVEdgeNotification.Model
 {

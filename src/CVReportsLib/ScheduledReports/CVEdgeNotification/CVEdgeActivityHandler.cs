@@ -218,7 +218,7 @@ namespace CVEdgeNotification
                                                                             CultureInfo provider = CultureInfo.InvariantCulture;
                                                                             var format = new string[] { "yyyy-M-dTH:m:sZ", "yyyy-MM-ddThh:mm:ssZ" }; // 2018-11-12T7:46:41Z -- 2017-07-04T02:04:29Z
 
-                                                                            modifiedTime = Helpers.DateTimeToUnixTime(DateTime.ParseExact(nv.value,
+                                                                            modifiedTime = Helper.DateTimeToUnixTime(DateTime.ParseExact(nv.value,
                                                                                                          format,
                                                                                                         provider,
                                                                                                         DateTimeStyles.None));
@@ -828,7 +828,7 @@ namespace CVEdgeNotification
                 sbuff.Append("activityTime");
                 sbuff.Append(EQUALS);
                 sbuff.Append(FIELD_QUOTE);
-                sbuff.Append(Helpers.UnixTimeToDateTime(rec.createdTime).ToString("MM/dd/yyyy HH:mm:ss"));
+                sbuff.Append(Helper.UnixTimeToDateTime(rec.createdTime).ToString("MM/dd/yyyy HH:mm:ss"));
                 sbuff.Append(FIELD_DELIM);
 
                 sbuff.Append("associatedShares");
