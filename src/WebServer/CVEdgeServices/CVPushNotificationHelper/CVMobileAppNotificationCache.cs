@@ -156,6 +156,10 @@ namespace CVEdgeNotification
 
         public void RemoveAllExpiredNotifications()
         {
+            DateTime expiryTime = DateTime.UtcNow.AddHours(-USER_NOTIFICATION_TIMEOUT_IN_HRS);
+            var update = Builders<MobileAppPendingNotification>.Update.PullFilter(x => x.pendingNotificationList, n => n.createdTime < expiryTime);
+
+            dbAccess.MobileAppPendingNotification.UpdateMany(Builders<MobileAppPendingNotification>.Filter.Empty, update);
         }
 
         public void PruneOldPendingNotifications()
