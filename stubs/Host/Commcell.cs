@@ -94,8 +94,7 @@ namespace StandIn
         [XmlAttribute] public int id;
         [XmlAttribute] public string name;
         [XmlAttribute] public string guid;
-        int[] groupsIds = new int[0];
-        [XmlAttribute] public int[] groups { get => groupsIds; set => groupsIds = value ?? new int[0]; }
+        [XmlElement("group")] public List<int> groups = new List<int>();
     }
 
     public class Share
@@ -106,12 +105,9 @@ namespace StandIn
         [XmlAttribute] public string itemGuid;
         [XmlAttribute] public ShareStatus status;
         [XmlAttribute] public int expirationTime;
-        int[] usersIds = new int[0];
-        [XmlAttribute] public int[] users { get => usersIds; set => usersIds = value ?? new int[0]; }
-        int[] userGroupsIds = new int[0];
-        [XmlAttribute] public int[] userGroups { get => userGroupsIds; set => userGroupsIds = value ?? new int[0]; }
-        int[] externalGroupsIds = new int[0];
-        [XmlAttribute] public int[] externalGroups { get => externalGroupsIds; set => externalGroupsIds = value ?? new int[0]; }
+        [XmlElement("sharedToUser")] public List<int> users = new List<int>();
+        [XmlElement("sharedToGroup")] public List<int> userGroups = new List<int>();
+        [XmlElement("sharedToExternalGroup")] public List<int> externalGroups = new List<int>();
     }
 
     public class Subscription { [XmlAttribute] public int userId; [XmlAttribute] public int shareId; [XmlAttribute] public NotificationOption option; }

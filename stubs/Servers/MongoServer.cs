@@ -37,7 +37,7 @@ namespace StandIn.Servers
             while (true)
             {
                 TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(); }
+                try { client = await listener.AcceptTcpClientAsync(); client.NoDelay = true; }
                 catch (Exception) { return; }
                 _ = Task.Run(() => Serve(client));
             }
