@@ -5,10 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using ApiMsg;
 using AppMsg;
 using CvEntitiesMsg;
@@ -16,84 +14,53 @@ using XmlManagedMsg;
 
 namespace StandIn.Servers
 {
-    public sealed class CommServDbServer : IDisposable
+    public sealed class CommServDbServer : LoopbackServer
     {
         const byte PRELOGIN = 0x12, LOGIN7 = 0x10, RPC = 0x03, REPLY = 0x04;
         const int PacketSize = 4096;
-        readonly TcpListener listener;
         readonly Commcell commcell;
 
-        public CommServDbServer(int port, Commcell commcell)
+        public CommServDbServer(int port, Commcell commcell) : base(port, "CommServ DB")
         {
             this.commcell = commcell;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Task.Run(AcceptLoop);
         }
 
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-        public void Dispose() => listener.Stop();
-
-        async Task AcceptLoop()
+        protected override void Serve(NetworkStream stream)
         {
             while (true)
             {
-                TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(); client.NoDelay = true; }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        void Serve(TcpClient client)
-        {
-            using (client)
-            using (NetworkStream stream = client.GetStream())
-            {
-                try
+                (byte type, byte[] message) = ReadMessage(stream);
+                var reply = new TdsWriter();
+                if (type == PRELOGIN)
                 {
-                    while (true)
+                    // VERSION, ENCRYPTION (not supported), INSTOPT, THREADID, MARS; option headers are 5 bytes, then 0xFF.
+                    byte[][] options = { new byte[] { 16, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
+                    int offset = options.Length * 5 + 1;
+                    for (byte token = 0; token < options.Length; offset += options[token].Length, token++)
                     {
-                        (byte type, byte[] message) = ReadMessage(stream);
-                        var reply = new TdsWriter();
-                        if (type == PRELOGIN)
-                        {
-                            // VERSION, ENCRYPTION (not supported), INSTOPT, THREADID, MARS; option headers are 5 bytes, then 0xFF.
-                            byte[][] options = { new byte[] { 16, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
-                            int offset = options.Length * 5 + 1;
-                            for (byte token = 0; token < options.Length; offset += options[token].Length, token++)
-                            {
-                                reply.Byte(token).UInt16BE(offset).UInt16BE(options[token].Length);
-                            }
-                            reply.Byte(0xFF);
-                            foreach (byte[] option in options) reply.Bytes(option);
-                        }
-                        else if (type == LOGIN7)
-                        {
-                            EnvChange(reply, 1, "CommServ", "master");
-                            reply.Byte(0xE3).UInt16(8).Byte(7).Byte(5).Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }).Byte(0); // collation
-                            EnvChange(reply, 4, PacketSize.ToString(), PacketSize.ToString());
-                            var ack = new TdsWriter().Byte(1).Bytes(new byte[] { 0x74, 0, 0, 4 }).BVarChar("CommServ DB stand-in").Bytes(new byte[] { 16, 0, 0x07, 0xD0 });
-                            reply.Byte(0xAD).UInt16(ack.Length).Bytes(ack.ToArray());
-                            Done(reply, 0xFD, 0);
-                        }
-                        else if (type == RPC)
-                        {
-                            RunProcedure(message, reply);
-                        }
-                        else
-                        {
-                            Done(reply, 0xFD, 0);
-                        }
-                        WritePackets(stream, reply.ToArray());
+                        reply.Byte(token).UInt16BE(offset).UInt16BE(options[token].Length);
                     }
+                    reply.Byte(0xFF);
+                    foreach (byte[] option in options) reply.Bytes(option);
                 }
-                catch (Exception e) when (e is IOException || e is EndOfStreamException || e is ObjectDisposedException) { }
-                catch (Exception e)
+                else if (type == LOGIN7)
                 {
-                    Console.Error.WriteLine("CommServ DB stand-in: " + e);
+                    EnvChange(reply, 1, "CommServ", "master");
+                    reply.Byte(0xE3).UInt16(8).Byte(7).Byte(5).Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }).Byte(0); // collation
+                    EnvChange(reply, 4, PacketSize.ToString(), PacketSize.ToString());
+                    var ack = new TdsWriter().Byte(1).Bytes(new byte[] { 0x74, 0, 0, 4 }).BVarChar("CommServ DB stand-in").Bytes(new byte[] { 16, 0, 0x07, 0xD0 });
+                    reply.Byte(0xAD).UInt16(ack.Length).Bytes(ack.ToArray());
+                    Done(reply, 0xFD, 0);
                 }
+                else if (type == RPC)
+                {
+                    RunProcedure(message, reply);
+                }
+                else
+                {
+                    Done(reply, 0xFD, 0);
+                }
+                WritePackets(stream, reply.ToArray());
             }
         }
 

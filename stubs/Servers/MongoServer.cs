@@ -5,108 +5,74 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 
 namespace StandIn.Servers
 {
-    public sealed class MongoServer : IDisposable
+    public sealed class MongoServer : LoopbackServer
     {
         const int OP_REPLY = 1, OP_QUERY = 2004, OP_MSG = 2013;
-        readonly TcpListener listener;
         readonly Dictionary<string, List<BsonDocument>> collections = new Dictionary<string, List<BsonDocument>>();
         int nextRequestId, connectionCount;
 
-        public MongoServer(int port)
+        public MongoServer(int port) : base(port, "MongoDB") { }
+
+        protected override void Serve(NetworkStream stream)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Task.Run(AcceptLoop);
-        }
-
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-        public void Dispose() => listener.Stop();
-
-        async Task AcceptLoop()
-        {
+            int connectionId = Interlocked.Increment(ref connectionCount);
+            var header = new byte[16];
             while (true)
             {
-                TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(); client.NoDelay = true; }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        void Serve(TcpClient client)
-        {
-            using (client)
-            using (NetworkStream stream = client.GetStream())
-            {
-                int connectionId = System.Threading.Interlocked.Increment(ref connectionCount);
-                try
+                stream.ReadExactly(header);
+                var body = new byte[BitConverter.ToInt32(header, 0) - 16];
+                stream.ReadExactly(body);
+                int requestId = BitConverter.ToInt32(header, 4), opCode = BitConverter.ToInt32(header, 12);
+                if (opCode == OP_QUERY)
                 {
-                    var header = new byte[16];
-                    while (true)
+                    int pos = Array.IndexOf(body, (byte)0, 4) + 9; // flags, collection name, skip, return count
+                    BsonDocument query = ReadDocument(body, ref pos);
+                    BsonDocument reply = Run(query.Contains("$query") ? query["$query"].AsBsonDocument : query, connectionId);
+                    var prefix = new byte[20]; // response flags, cursor id, starting from, number returned
+                    BitConverter.GetBytes(1).CopyTo(prefix, 16);
+                    Send(stream, OP_REPLY, requestId, prefix, reply);
+                }
+                else if (opCode == OP_MSG)
+                {
+                    uint flags = BitConverter.ToUInt32(body, 0);
+                    int pos = 4, end = body.Length - ((flags & 1) != 0 ? 4 : 0);
+                    BsonDocument command = null;
+                    var sequences = new List<BsonElement>();
+                    while (pos < end)
                     {
-                        stream.ReadExactly(header);
-                        var body = new byte[BitConverter.ToInt32(header, 0) - 16];
-                        stream.ReadExactly(body);
-                        int requestId = BitConverter.ToInt32(header, 4), opCode = BitConverter.ToInt32(header, 12);
-                        if (opCode == OP_QUERY)
+                        if (body[pos++] == 0)
                         {
-                            int pos = Array.IndexOf(body, (byte)0, 4) + 9; // flags, collection name, skip, return count
-                            BsonDocument query = ReadDocument(body, ref pos);
-                            BsonDocument reply = Run(query.Contains("$query") ? query["$query"].AsBsonDocument : query, connectionId);
-                            var prefix = new byte[20]; // response flags, cursor id, starting from, number returned
-                            BitConverter.GetBytes(1).CopyTo(prefix, 16);
-                            Send(stream, OP_REPLY, requestId, prefix, reply);
+                            command = ReadDocument(body, ref pos);
+                            continue;
                         }
-                        else if (opCode == OP_MSG)
+                        int sectionEnd = pos + BitConverter.ToInt32(body, pos);
+                        int nameEnd = Array.IndexOf(body, (byte)0, pos + 4);
+                        string identifier = Encoding.UTF8.GetString(body, pos + 4, nameEnd - pos - 4);
+                        var documents = new BsonArray();
+                        for (pos = nameEnd + 1; pos < sectionEnd;)
                         {
-                            uint flags = BitConverter.ToUInt32(body, 0);
-                            int pos = 4, end = body.Length - ((flags & 1) != 0 ? 4 : 0);
-                            BsonDocument command = null;
-                            var sequences = new List<BsonElement>();
-                            while (pos < end)
-                            {
-                                if (body[pos++] == 0)
-                                {
-                                    command = ReadDocument(body, ref pos);
-                                    continue;
-                                }
-                                int sectionEnd = pos + BitConverter.ToInt32(body, pos);
-                                int nameEnd = Array.IndexOf(body, (byte)0, pos + 4);
-                                string identifier = Encoding.UTF8.GetString(body, pos + 4, nameEnd - pos - 4);
-                                var documents = new BsonArray();
-                                for (pos = nameEnd + 1; pos < sectionEnd;)
-                                {
-                                    documents.Add(ReadDocument(body, ref pos));
-                                }
-                                sequences.Add(new BsonElement(identifier, documents));
-                            }
-                            command.AddRange(sequences);
-                            BsonDocument reply = Run(command, connectionId);
-                            if ((flags & 2) == 0)
-                            {
-                                Send(stream, OP_MSG, requestId, new byte[5], reply); // flag bits, section kind 0
-                            }
+                            documents.Add(ReadDocument(body, ref pos));
                         }
-                        else
-                        {
-                            return;
-                        }
+                        sequences.Add(new BsonElement(identifier, documents));
+                    }
+                    command.AddRange(sequences);
+                    BsonDocument reply = Run(command, connectionId);
+                    if ((flags & 2) == 0)
+                    {
+                        Send(stream, OP_MSG, requestId, new byte[5], reply); // flag bits, section kind 0
                     }
                 }
-                catch (Exception e) when (e is IOException || e is EndOfStreamException || e is ObjectDisposedException) { }
-                catch (Exception e)
+                else
                 {
-                    Console.Error.WriteLine("MongoDB stand-in: " + e);
+                    return;
                 }
             }
         }
@@ -123,7 +89,7 @@ namespace StandIn.Servers
         {
             byte[] document = reply.ToBson();
             var message = new MemoryStream();
-            foreach (int value in new[] { 16 + prefix.Length + document.Length, System.Threading.Interlocked.Increment(ref nextRequestId), responseTo, opCode })
+            foreach (int value in new[] { 16 + prefix.Length + document.Length, Interlocked.Increment(ref nextRequestId), responseTo, opCode })
             {
                 message.Write(BitConverter.GetBytes(value));
             }
