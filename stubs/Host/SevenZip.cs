@@ -8,9 +8,9 @@ using System.IO;
 namespace SevenZip
 {
     public enum CompressionMethod { Default }
-    public enum CompressionLevel { None = 0, Fast = 3, Normal = 5, Ultra = 9 }
+    public enum CompressionLevel { Fast = 3, Normal = 5 }
     public enum CompressionMode { Create }
-    public enum OutArchiveFormat { SevenZip, Zip }
+    public enum OutArchiveFormat { SevenZip }
 
     public class SevenZipCompressor
     {
@@ -25,7 +25,7 @@ namespace SevenZip
         public void CompressFileDictionary(Dictionary<string, string> fileDictionary, Stream archiveStream)
         {
             string staging = Path.Combine(Path.GetTempPath(), "sevenzip-" + Guid.NewGuid().ToString("N"));
-            string archive = staging + (ArchiveFormat == OutArchiveFormat.Zip ? ".zip" : ".7z");
+            string archive = staging + ".7z";
             try
             {
                 foreach (var entry in fileDictionary)
@@ -36,7 +36,7 @@ namespace SevenZip
                 }
                 Directory.CreateDirectory(staging);
                 var start = new ProcessStartInfo("7zz") { WorkingDirectory = staging, RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (string arg in new[] { "a", ArchiveFormat == OutArchiveFormat.Zip ? "-tzip" : "-t7z", "-mx=" + (int)CompressionLevel, archive, "." })
+                foreach (string arg in new[] { "a", "-t7z", "-mx=" + (int)CompressionLevel, archive, "." })
                 {
                     start.ArgumentList.Add(arg);
                 }

@@ -117,7 +117,6 @@ namespace StandIn.Servers
                 parameters[name] = ReadValue(reader);
             }
 
-            int status = 0;
             string result = null;
             lock (commcell)
             {
@@ -139,7 +138,7 @@ namespace StandIn.Servers
                 }
             }
 
-            reply.Byte(0x79).Int32(status);
+            reply.Byte(0x79).Int32(0); // RETURNSTATUS
             for (int i = 0; i < outputs.Count; i++)
             {
                 // RETURNVALUE: ordinal, name, status (output), user type, flags (nullable), XML type info without schema, PLP value.

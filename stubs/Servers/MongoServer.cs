@@ -153,7 +153,7 @@ namespace StandIn.Servers
                     }
                     return new BsonDocument("n", command["documents"].AsBsonArray.Count);
                 case "find":
-                    IEnumerable<BsonDocument> found = Query(collection, command.GetValue("filter", new BsonDocument()).AsBsonDocument).Skip(command.GetValue("skip", 0).ToInt32());
+                    IEnumerable<BsonDocument> found = Query(collection, command.GetValue("filter", new BsonDocument()).AsBsonDocument);
                     int limit = Math.Abs(command.GetValue("limit", 0).ToInt32());
                     return Cursor(ns, limit > 0 ? found.Take(limit) : found);
                 case "update":
@@ -202,8 +202,6 @@ namespace StandIn.Servers
                         {
                             case "$match": documents = Query(documents, step.Value.AsBsonDocument).ToList(); break;
                             case "$group": documents = Group(documents, step.Value.AsBsonDocument); break;
-                            case "$skip": documents = documents.Skip(step.Value.ToInt32()).ToList(); break;
-                            case "$limit": documents = documents.Take(step.Value.ToInt32()).ToList(); break;
                             default: throw new NotSupportedException("unsupported aggregation stage " + step.Name);
                         }
                     }
