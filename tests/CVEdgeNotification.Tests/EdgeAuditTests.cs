@@ -137,5 +137,17 @@ namespace CVEdgeNotification.Tests
                 Assert.Contains(field, AuditLines.Single());
             }
         }
+
+        [Fact]
+        public void ActivityWithoutAPathFindsItsParentsByGuid()
+        {
+            EdgeAuditRequest req = Index(EdgeOperationType.EdgeOperationNone, 10);
+            req.isIndexOperation = false;
+            req.activityList = new List<EdgeActivity> { new EdgeActivity { type = EdgeActivityType.EdgeActivityCopyFile, appId = 10, itemGuid = "guid-q1" } };
+
+            new CVEdgeActivityHandler().ProcessEdgeActivity(req);
+
+            Assert.StartsWith("guid-reports_guid-q1_", AuditFiles.Single());
+        }
     }
 }

@@ -520,7 +520,7 @@ namespace CVEdgeNotification
 
             Logger.GetLogger().DebugLvl("EdgeAudit::GetAllParents", 2, "Retrieving all parent guid for itempath [{0}] and subclient [{1}]", itemPath, subclientId);
 
-            if (itemPath.Contains('\\'))
+            if (itemPath != null && itemPath.Contains('\\'))
             {
                 itemGuid = string.Empty;
             }
