@@ -65,5 +65,15 @@ namespace CVEdgeNotification.Tests
             Assert.Equal(new[] { "m3" }, inbox.GetPendingNotificationsForSubscriber(1, 4, 2).pendingNotificationList.Select(n => n.msgId));
             Assert.Null(inbox.GetPendingNotificationsForSubscriber(1, 5, 2).pendingNotificationList);
         }
+
+        [Fact]
+        public void InboxEmptiedByPruneTakesTheNextNotification()
+        {
+            inbox.AddNotifications(1, 4, 2, Notifications(1, 1, DateTime.UtcNow.AddHours(-25)));
+            inbox.PruneOldPendingNotifications();
+            inbox.AddNotifications(1, 4, 2, Notifications(2, 1, DateTime.UtcNow));
+
+            Assert.Equal(new[] { "m2" }, inbox.GetPendingNotificationsForSubscriber(1, 4, 2).pendingNotificationList.Select(n => n.msgId));
+        }
     }
 }

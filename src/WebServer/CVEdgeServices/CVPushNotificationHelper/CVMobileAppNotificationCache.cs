@@ -62,7 +62,7 @@ namespace CVEdgeNotification
         {
             var filter = Builders<MobileAppPendingNotification>.Filter.Where(d => d.subcriberType == _subscriberType && d.subscriberId == _subscriberId && d.mobileAppType== mobileAppType);
             var doc = dbAccess.MobileAppPendingNotification.Find(filter).FirstOrDefault();
-            if (doc != null && doc.pendingNotificationList!= null && doc.pendingNotificationList.Count > 0)
+            if (doc != null && doc.pendingNotificationList!= null)
             {
                 //update 
                 doc.pendingNotificationList.AddRange(_notifications);
