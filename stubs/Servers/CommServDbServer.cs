@@ -216,7 +216,7 @@ namespace StandIn.Servers
                 });
             }
             Share named = commcell.Share(shareId);
-            if (named != null && resp.subscriptions.Count > 0)
+            if (named != null)
             {
                 resp.shareInfo = new ShareInfo
                 {

@@ -70,6 +70,21 @@ namespace CVEdgeNotification.Tests
             Assert.Equal(bobsId, cache.GetShareSubscriptions(new List<string> { "guid-docs" }).Single()._id);
         }
 
+        [Fact]
+        public void ShareWithShareesButNoSubscriptionsIsStillCachedAndDropsFormerSharees()
+        {
+            cache.AddShareSubscriptionByShareId(50);
+            Commcell.Share(50).users = new List<int> { 6 };
+            Commcell.Share(50).userGroups.Clear();
+
+            new CVShareActivityHandler().ProcessShareActivity(new EdgeActivity { shareId = 50, shareOwnerId = 3 });
+
+            Assert.Empty(Cached());
+            SharingUserInfo share = cache.GetShareInfoForIds(new List<int> { 50 }).Single();
+            Assert.Equal(("Docs", "guid-docs", 10), (share.shareName, share.itemGuid, share.appId));
+            Assert.Equal(new[] { (ShareUserType.ShareUserUser, 6) }, share.users.Select(u => (u.sharedToUserType, u.sharedToId)));
+        }
+
         static string Groups(int userId, params int[] groupIds) => XMLEncoder.encode(new UserInfo
         {
             userEntity = new UserEntity { userId = userId },

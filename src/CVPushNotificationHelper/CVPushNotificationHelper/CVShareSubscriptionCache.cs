@@ -373,7 +373,14 @@ namespace CVEdgeNotification
             // Store the share information extracted from the output XML
             if (resp.shareInfo != null && resp.shareInfo.sharedTo != null)
             {
-                ShareSubscription subscription = subscriptions.FirstOrDefault();
+                // With no subscriptions yet, the share's own details come from the share information.
+                ShareSubscription subscription = subscriptions?.FirstOrDefault() ?? new ShareSubscription
+                {
+                    itemGuid = resp.shareInfo.browseInfo.paths[0].path,
+                    appId = resp.shareInfo.client.subclientId,
+                    entityName = resp.shareInfo.shareFolder.syncWebFolderName,
+                    shareBrowseInfo = XmlManagedMsg.XMLEncoder.encode(resp.shareInfo.browseInfo)
+                };
                 ShareBrowseInfo browseInfo = new ShareBrowseInfo();
                 XmlManagedMsg.XMLDecoder.ReadXml(subscription.shareBrowseInfo, browseInfo);
 
