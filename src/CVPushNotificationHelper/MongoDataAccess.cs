@@ -200,36 +200,18 @@ namespace CVEdgeNotification
         {
             const string FUNCNAME = "GetNextUniqueId";
 
-            int uniqueId = 1;
-
             var uniqueIdDocument = Builders<ModelIdentifier>.Filter
                 .Where(d => d.ModelName.Equals(modelName));
 
-            var uniqueIdDocumentList =
-              ModelIds.Find(uniqueIdDocument);
+            //Increment the counter in one step, adding its document (UniqueId 1) when there is none yet,
+            //so that no two callers get the same id
+            var modelIdentifierDocument = Builders<ModelIdentifier>.Update
+                .Inc(m => m.UniqueId, 1);
 
-            ModelIdentifier uniqueIdObject = null;
-            if (uniqueIdDocumentList != null && uniqueIdDocumentList.CountDocuments() > 0)
-            {
-                uniqueIdObject =  uniqueIdDocumentList.ToEnumerable().ElementAt(0);
-            }
-            if (uniqueIdObject != null)
-            {
-                //DocumentId already exists
-                uniqueId = uniqueIdObject.UniqueId + 1;
-                var modelIdentifierDocument = Builders<ModelIdentifier>.Update
-                    .Set(m => m.UniqueId, uniqueId);
+            ModelIdentifier uniqueIdObject = ModelIds.FindOneAndUpdate(uniqueIdDocument, modelIdentifierDocument,
+                new FindOneAndUpdateOptions<ModelIdentifier> { IsUpsert = true, ReturnDocument = ReturnDocument.After });
 
-                ModelIds.UpdateOne(uniqueIdDocument, modelIdentifierDocument);
-
-            }
-            else
-            {
-                //Add new document
-                uniqueIdObject = new ModelIdentifier { UniqueId = uniqueId, ModelName = modelName, _id = ObjectId.GenerateNewId() };
-                ModelIds.InsertOne(uniqueIdObject);
-
-            }
+            int uniqueId = uniqueIdObject.UniqueId;
             logger.DebugLvl(FUNCNAME, 5, "Unique Id retrieved for DB name [{0}] is [{1}]. ", modelName, uniqueId);
             return uniqueId;
         }

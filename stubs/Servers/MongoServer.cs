@@ -181,18 +181,27 @@ namespace StandIn.Servers
                     }
                     return new BsonDocument("n", deleted);
                 case "findAndModify":
-                    BsonDocument original = Query(collection, command.GetValue("query", new BsonDocument()).AsBsonDocument).FirstOrDefault();
+                    BsonDocument query = command.GetValue("query", new BsonDocument()).AsBsonDocument;
+                    BsonDocument original = Query(collection, query).FirstOrDefault();
                     BsonValue value = BsonNull.Value;
+                    bool upserted = original == null && command.GetValue("upsert", false).ToBoolean();
+                    if (upserted)
+                    {
+                        // An upsert starts from the query's plain equality fields.
+                        original = new BsonDocument("_id", ObjectId.GenerateNewId());
+                        original.AddRange(query.Where(e => !e.Name.StartsWith("$") && !e.Value.IsBsonDocument));
+                        collection.Add(original);
+                    }
                     if (original != null)
                     {
-                        value = original.DeepClone();
+                        value = upserted ? BsonNull.Value : original.DeepClone();
                         Apply(original, command["update"].AsBsonDocument);
                         if (command.GetValue("new", false).ToBoolean())
                         {
                             value = original.DeepClone();
                         }
                     }
-                    return new BsonDocument { { "lastErrorObject", new BsonDocument { { "n", original == null ? 0 : 1 }, { "updatedExisting", original != null } } }, { "value", value } };
+                    return new BsonDocument { { "lastErrorObject", new BsonDocument { { "n", original == null ? 0 : 1 }, { "updatedExisting", original != null && !upserted } } }, { "value", value } };
                 case "aggregate":
                     IEnumerable<BsonDocument> documents = collection;
                     foreach (BsonDocument stage in command["pipeline"].AsBsonArray.Cast<BsonDocument>())
@@ -310,6 +319,9 @@ namespace StandIn.Servers
                                 parent = parent[part].AsBsonDocument;
                             }
                             parent[parts[parts.Length - 1]] = field.Value;
+                            break;
+                        case "$inc":
+                            document[field.Name] = document.GetValue(field.Name, 0).ToInt32() + field.Value.ToInt32();
                             break;
                         case "$pull":
                             foreach (BsonArray array in Values(document, field.Name).OfType<BsonArray>())

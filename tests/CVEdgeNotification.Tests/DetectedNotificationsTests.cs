@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using ApiMsg;
 using CVEdgeNotification.Model;
 using Xunit;
@@ -27,6 +28,14 @@ namespace CVEdgeNotification.Tests
 
             Assert.Equal(2, detected.RemoveDetectedNotifications(new List<int> { 1, 3, 9 }));
             Assert.Equal(2, detected.GetDetectedNotifications(DateTime.UtcNow.AddSeconds(1)).Single()._id);
+        }
+
+        [Fact]
+        public void AddsAtTheSameTimeTakeDistinctIds()
+        {
+            Parallel.For(0, 8, i => detected.AddDetectedNotificationInfo(Info(50, 1, EdgeActivityType.EdgeActivityUploadFile)));
+
+            Assert.Equal(Enumerable.Range(1, 8), detected.GetDetectedNotifications(DateTime.UtcNow.AddSeconds(1)).Select(d => d._id).OrderBy(id => id));
         }
 
         [Fact]
