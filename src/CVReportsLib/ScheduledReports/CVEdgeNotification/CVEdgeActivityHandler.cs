@@ -146,7 +146,7 @@ namespace CVEdgeNotification
                                         // Getting file name           
                                         indexItem.itemPath = indexItem.itemPath ?? "";
                                         activity.itemPath = indexItem.itemPath;
-                                       var refPath = IndexesOf(indexItem.itemPath, (char)92);
+                                       var refPath = IndexesOf(indexItem.itemPath, '\\');
                                         var refPathIndex = refPath.Skip(refPath.Count() - 1).DefaultIfEmpty(-1).First();
                                         activity.fileName = indexItem.itemPath.Substring(refPathIndex + 1, indexItem.itemPath.Length - refPathIndex - 1);
 
@@ -247,8 +247,7 @@ namespace CVEdgeNotification
                                                 break;
 
                                             case ApiMsg.EdgeOperationType.EdgeOperationRename:
-                                                var res1 = req.genericResponse;
-                                                if (res1 == null || res1.errorCode == 0)
+                                                if (req.genericResponse == null || req.genericResponse.errorCode == 0)
                                                 {
                                                     if(isOffline)
                                                     {
@@ -263,7 +262,7 @@ namespace CVEdgeNotification
                                                     }
                                                     else if (!string.IsNullOrEmpty(indexItem.oldPath))
                                                     {
-                                                        var oldRefPath = IndexesOf(indexItem.oldPath, (char)92);
+                                                        var oldRefPath = IndexesOf(indexItem.oldPath, '\\');
                                                         var oldRefPathIndex = oldRefPath.Skip(oldRefPath.Count() - 1).DefaultIfEmpty(-1).First();
                                                         activity.oldFileName = indexItem.oldPath.Substring(oldRefPathIndex + 1, indexItem.oldPath.Length - oldRefPathIndex - 1);
 
@@ -289,8 +288,7 @@ namespace CVEdgeNotification
                                                 break;
 
                                             case ApiMsg.EdgeOperationType.EdgeOperationCopy:
-                                                var res2 = req.genericResponse;
-                                                if (res2 == null || res2.errorCode == 0)
+                                                if (req.genericResponse == null || req.genericResponse.errorCode == 0)
                                                 {
                                                     activity.type = isFolder ? ApiMsg.EdgeActivityType.EdgeActivityCopyFolder : ApiMsg.EdgeActivityType.EdgeActivityCopyFile;
 
@@ -312,16 +310,14 @@ namespace CVEdgeNotification
                                                 break;
 
                                             case ApiMsg.EdgeOperationType.EdgeOperationMarkActivityObsolete:
-                                                var res5 = req.genericResponse;
-                                                if (res5 == null || res5.errorCode == 0)
+                                                if (req.genericResponse == null || req.genericResponse.errorCode == 0)
                                                 {
                                                     activity.type = isFolder ? ApiMsg.EdgeActivityType.EdgeActivityObsoleteFolder : ApiMsg.EdgeActivityType.EdgeActivityObsoleteFile;
                                                 }
                                                 break;
 
                                             case ApiMsg.EdgeOperationType.EdgeOperationCreateFolder:
-                                                var res4 = req.genericResponse;
-                                                if (res4 == null || res4.errorCode == 0)
+                                                if (req.genericResponse == null || req.genericResponse.errorCode == 0)
                                                 {
                                                     activity.type = ApiMsg.EdgeActivityType.EdgeActivityCreateFolder;
                                                 }
@@ -333,8 +329,7 @@ namespace CVEdgeNotification
 
                                             case ApiMsg.EdgeOperationType.EdgeOperationDelete:
 
-                                                var res6 = req.genericResponse;
-                                                if (res6 == null || res6.errorCode == 0)
+                                                if (req.genericResponse == null || req.genericResponse.errorCode == 0)
                                                 {
                                                     activity.type = isFolder ? ApiMsg.EdgeActivityType.EdgeActivityDeleteFolder : ApiMsg.EdgeActivityType.EdgeActivityDeleteFile;
                                                 }
