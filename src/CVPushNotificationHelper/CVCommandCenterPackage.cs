@@ -153,7 +153,7 @@ namespace CVEdgeNotification
             string sResponse = string.Empty;
             int userId = 1;
             PullSCCWebPackageReq reqMsg = new PullSCCWebPackageReq();
-            (reqMsg as ProcessingInfoBase).processinginstructioninfo = new CvEntitiesMsg.ProcessingInstructionInfo()
+            reqMsg.processinginstructioninfo = new CvEntitiesMsg.ProcessingInstructionInfo()
               {
                   user = new CvEntitiesMsg.UserEntity()
                   {
@@ -163,15 +163,15 @@ namespace CVEdgeNotification
             string soapReqMsg = XMLEncoder.encode(reqMsg);
 
             Logger.GetLogger().DebugLvl(FUNCNAME, 1, "Starting to notify master commcell...");
-            if (((CVManaged.XMLHandlerManaged)(new CVManaged.XMLHandlerManaged())).handleXMLReq_Service(
+            if (new CVManaged.XMLHandlerManaged().handleXMLReq_Service(
                         (uint)userId, //userId
                         0, //sessionId
                         0x1E25581E, //MSG_PULL_SCCWEBPACKAGE_REQ, 
                         ref soapReqMsg,
                         ref sResponse) == 0 && string.IsNullOrWhiteSpace(sResponse))
             {
-                ServiceCommcellWebServerInfoResponse req = new ServiceCommcellWebServerInfoResponse();
-                XMLDecoder.ReadXml(soapReqMsg, req);
+                ServiceCommcellWebServerInfoResponse webServerInfoResponse = new ServiceCommcellWebServerInfoResponse();
+                XMLDecoder.ReadXml(soapReqMsg, webServerInfoResponse);
             }
 
             Logger.GetLogger().DebugLvl(FUNCNAME, 1, "Response from PullSCCWebPackageReq is [{0}] : ", soapReqMsg);
