@@ -278,8 +278,7 @@ namespace CVEdgeNotification
                                         }
                                     };
 
-                                    GenericResp response = new GenericResp();
-                                    response = DataContext.CSDBRef.ToggleNotificationAndAlertSubscriptionsForUserOnShare(XmlManagedMsg.XMLEncoder.encode(req), userInfo.userEntity.userId, 0);
+                                    GenericResp response = DataContext.CSDBRef.ToggleNotificationAndAlertSubscriptionsForUserOnShare(XmlManagedMsg.XMLEncoder.encode(req), userInfo.userEntity.userId, 0);
                                     if (response != null && response.errorCode != 0)
                                     {
                                         logger.DebugLvl(funcName, dmConsts.Level_1, "Failed to update notification subscription in CS for userid [{0}], shareId [{1}].", userInfo.userEntity.userId, item.entityId);
@@ -299,8 +298,8 @@ namespace CVEdgeNotification
                     logger.DebugLvl(funcName, dmConsts.Level_10, "Updating subscription for userid [{0}], shareId [{1}].", userInfo.userEntity.userId, item.entityId);
 
                     // Replace the Share subscription document.
-                    FilterDefinition<ShareSubscription> arrayFilters = Builders<ShareSubscription>.Filter.Eq(s => s._id, item._id);
-                    dbAccess.ShareSubscription.ReplaceOne(arrayFilters, item);
+                    FilterDefinition<ShareSubscription> subscriptionFilter = Builders<ShareSubscription>.Filter.Eq(s => s._id, item._id);
+                    dbAccess.ShareSubscription.ReplaceOne(subscriptionFilter, item);
                 }
             }
             catch (Exception ex)

@@ -97,8 +97,6 @@ namespace CVEdgeNotification
         public MobileAppPendingNotification GetPendingNotificationsForSubscriber(int _subscriberType, int _subscriberId, int mobileAppType, bool getNewOnly = false)
         {
             var filter = Builders<MobileAppPendingNotification>.Filter.Where(d => d.subcriberType == _subscriberType && d.subscriberId == _subscriberId && d.mobileAppType == mobileAppType);
-            var checkExistingIfAny = dbAccess.MobileAppPendingNotification.Find(filter).FirstOrDefault(); ;
-
             var doc = dbAccess.MobileAppPendingNotification.Find(filter).FirstOrDefault();
             MobileAppPendingNotification notification = new MobileAppPendingNotification();
 

@@ -55,10 +55,10 @@ namespace CVEdgeNotification
             try
             {
                 var filter = Builders<DetectedNotificationsInfo>.Filter.Where(d => d.createdTime < dateTime);
-                var matchedcount = dbAccess.DetectedNotifications.Find(filter);
-                if (matchedcount!= null && matchedcount.CountDocuments() > 0)
+                var matchedNotifications = dbAccess.DetectedNotifications.Find(filter);
+                if (matchedNotifications!= null && matchedNotifications.CountDocuments() > 0)
                 {
-                    return matchedcount.ToEnumerable<DetectedNotificationsInfo>();
+                    return matchedNotifications.ToEnumerable<DetectedNotificationsInfo>();
                 
                 }
             }
@@ -97,10 +97,10 @@ namespace CVEdgeNotification
             try
             {
                 var filter = Builders<DetectedNotificationsInfo>.Filter.Eq(d => d.notificationOption, 1);
-                var Count = dbAccess.DetectedNotifications.Find(filter);
-                if (Count != null && Count.CountDocuments() > 0)
+                var matchedNotifications = dbAccess.DetectedNotifications.Find(filter);
+                if (matchedNotifications != null && matchedNotifications.CountDocuments() > 0)
                 {
-                    return Count.ToEnumerable<DetectedNotificationsInfo>();
+                    return matchedNotifications.ToEnumerable<DetectedNotificationsInfo>();
 
                 }
             }
